@@ -141,7 +141,7 @@ namespace ledAsync
     {
         NONE = 0,
         TICK,
-        FPGA_MOONCELL,
+        FPGA_SELVITOR,
         UART_SENSOR,
         UART_FPGA,
         UART_EXTENSION,
