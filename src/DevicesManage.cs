@@ -37,11 +37,13 @@ namespace ledAsync
         private AutoResetEvent exitEvent = new AutoResetEvent(false);
 
         /// <summary>
-        /// The worker thread creates devicesTable and the UDP receiver, so both can still be null
-        /// just after construction returns.
+        /// devicesTable and the UDP receiver are created before the worker starts, so an Exit
+        /// straight after construction finds and stops both.
         /// </summary>
         public DevicesManage()
         {
+            this.devicesTable = new ArrayList();
+            this.udpRece = new UdpRece(this);
             this.thread = new Thread(new ThreadStart(this.Process));
             this.thread.Priority = ThreadPriority.Lowest;
             this.thread.IsBackground = true;
@@ -395,8 +397,6 @@ namespace ledAsync
         /// </summary>
         private void Process()
         {
-            this.devicesTable = new ArrayList();
-            this.udpRece = new UdpRece(this);
             while (!this.NeedExit())
             {
                 if (this.strExitIdence != null)
