@@ -14,12 +14,14 @@ class Program
             pData[i] = Convert.ToByte(args[1].Substring(2 * i, 2), 16);
         }
 
-        ILedAsync led = new DevicesManage();
-        for (int i = 0; (i < 100) && (led.GetDeviceNumber() == 0); i++)
+        DevicesManage devicesManage = new DevicesManage();
+        ILedAsync led = devicesManage;
+        // A device is ready once it has answered a heartbeat; before that a request can go unsent.
+        for (int i = 0; (i < 100) && (devicesManage.Get_PacketNum(null) <= 0); i++)
         {
             Thread.Sleep(100);
         }
-        if (led.GetDeviceNumber() == 0)
+        if (devicesManage.Get_PacketNum(null) <= 0)
         {
             Console.WriteLine("No device answered within 10 s.");
             led.Exit();
