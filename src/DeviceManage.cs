@@ -46,6 +46,16 @@ namespace ledAsync
                 tcpCommunication = new TcpCommunication(this, hostIP, iTcpPort, iHeartInterval);
             }
 
+            if (iSendFilePort > 0)
+            {
+                sendFile = new SendFile(this, hostIP, iSendFilePort, iHeartInterval);
+            }
+
+            if (iReceFilePort > 0)
+            {
+                receFile = new ReceFile(this, hostIP, iReceFilePort, iHeartInterval);
+            }
+
             while (!NeedExit())
             {
                 try

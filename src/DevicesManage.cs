@@ -187,12 +187,10 @@ namespace ledAsync
             return this.Reset_Software(this.GetDeviceName(pDeviceIdence));
         }
 
-        /// <summary>
-        /// Returns success without sending anything to the device.
-        /// </summary>
         public int Reset_Software(string strDeviceIdence)
         {
-            return 0;
+            byte[] pDat = new byte[1];
+            return this.SelvitorFpgaOpeation(strDeviceIdence, Const.strReset, false, 0, ref pDat, 1, true);
         }
 
         public int GetDeviceNumber()
@@ -719,14 +717,10 @@ namespace ledAsync
 
         /// <summary>
         /// Queues one device removal for the worker thread. If another is already pending, this
-        /// request is dropped, not queued behind it.
+        /// request waits up to 6 seconds for it to be taken, then is queued.
         /// </summary>
         public void Request_Exit(string strDeviceIdence)
         {
-            if (this.strExitIdence != null)
-            {
-                return;
-            }
             for (int i = 1; this.strExitIdence != null; i++)
             {
                 Thread.Sleep(100);

@@ -93,6 +93,26 @@ namespace ledAsync.Tests
         }
 
         [Fact]
+        public void RemovesTwoDevicesStoppedAtOnce()
+        {
+            LedDevice second = new LedDevice("Y10-A67-54321", "127.0.0.3", 31297, 200);
+            Assert.True(WaitFor(() => devicesManage.Get_PacketNum("Y10-A67-54321") > 0));
+            device.Stop();
+            second.Stop();
+            Assert.True(WaitFor(() => devicesManage.GetDeviceNumber() == 0));
+        }
+
+        [Fact]
+        public void ResetForgetsWrittenBytes()
+        {
+            byte[] pRead = new byte[4];
+            Assert.Equal(0, devicesManage.fpga_w(pDeviceIdence, 16, new byte[] { 1, 2, 3, 4 }, 4, true));
+            Assert.Equal(0, devicesManage.Reset(pDeviceIdence));
+            Assert.Equal(0, devicesManage.fpga_r(pDeviceIdence, 16, ref pRead, 4));
+            Assert.Equal(new byte[] { 16, 17, 18, 19 }, pRead);
+        }
+
+        [Fact]
         public void LogsUartExtensionAsHex()
         {
             devicesManage.LogClr();
