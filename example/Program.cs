@@ -43,7 +43,7 @@ class Program
         Console.WriteLine("fpga_w: " + led.fpga_w(pDeviceIdence, uiAddress, pData, (ushort)pData.Length, true));
         byte[] pRead = new byte[pData.Length];
         Console.WriteLine("fpga_r: " + led.fpga_r(pDeviceIdence, uiAddress, ref pRead, (ushort)pRead.Length));
-        Console.WriteLine("Read: " + BitConverter.ToString(pRead).Replace("-", " "));
+        Console.WriteLine("Read: " + Const.BufferToHex(pRead));
         Console.Write("Log:\n" + led.LogGet());
         led.Exit();
         return 0;

@@ -13,8 +13,7 @@ namespace ledAsync.Tests
             DevicesManage devicesManage = new DevicesManage();
             try
             {
-                byte[] pDeviceIdence = { (byte)'Y', (byte)'1', (byte)'0', (byte)'A', 0x19, 0x6C, 0x66, 0x00 };
-                Assert.Equal("Y10-A67-12345", devicesManage.GetDeviceName(pDeviceIdence));
+                Assert.Equal("Y10-A67-12345", devicesManage.GetDeviceName(DevicesManageTests.pDeviceIdence));
                 Assert.Null(devicesManage.GetDeviceName(null));
                 Assert.Null(devicesManage.GetDeviceName(new byte[7]));
             }

@@ -10,7 +10,7 @@ namespace ledAsync.Tests
     public class DevicesManageTests : IDisposable
     {
         private const string strName = "Y10-A67-12345";
-        private static readonly byte[] pDeviceIdence = { (byte)'Y', (byte)'1', (byte)'0', (byte)'A', 0x19, 0x6C, 0x66, 0x00 };
+        internal static readonly byte[] pDeviceIdence = { (byte)'Y', (byte)'1', (byte)'0', (byte)'A', 0x19, 0x6C, 0x66, 0x00 };
 
         private DevicesManage devicesManage = new DevicesManage();
         private LedDevice device = new LedDevice(strName, "127.0.0.2", 31297, 200);
