@@ -71,9 +71,9 @@ namespace ledAsync
             {
                 IPAddress ip = IPAddress.Parse(hostIP);
                 clientSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-                clientSocket.BeginConnect(ip, iTcpPort, new AsyncCallback(ConnectCallback), clientSocket);
-
                 streamPort = new StreamPort(this, clientSocket);
+
+                clientSocket.BeginConnect(ip, iTcpPort, new AsyncCallback(ConnectCallback), clientSocket);
             }
             catch (Exception err)
             {
@@ -159,7 +159,7 @@ namespace ledAsync
             {
                 int bytesRead = clientSocket.EndReceive(ar);
 
-                if (bytesRead >= 0 && bytesRead < ReceBuffer.Length)
+                if (bytesRead > 0 && bytesRead <= ReceBuffer.Length)
                 {
                     for (int i = 0; i < bytesRead; i++)
                     {
@@ -234,17 +234,17 @@ namespace ledAsync
             Log.Add("TcpCommunication Exit.");
             bNeedExit = true;
 
-            if (clientSocket != null)
-            {
-                clientSocket.Close();
-                clientSocket = null;
-            }
-
             if (thread != null)
             {
                 exitEvent.Set();
                 thread.Join();
                 thread = null;
+            }
+
+            if (clientSocket != null)
+            {
+                clientSocket.Close();
+                clientSocket = null;
             }
 
             deviceManage = null;

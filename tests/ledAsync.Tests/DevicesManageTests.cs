@@ -90,6 +90,13 @@ namespace ledAsync.Tests
             Assert.True(WaitFor(() => devicesManage.GetDeviceNumber() == 0));
             device = new LedDevice(strName, "127.0.0.2", 31297, 200);
             Assert.True(WaitFor(() => devicesManage.Get_PacketNum(strName) > 0));
+
+            // A device that closes its connection is removed before its next heartbeat is due.
+            LedDevice slow = new LedDevice("Y10-A67-54321", "127.0.0.3", 31297, 5000);
+            Assert.True(WaitFor(() => devicesManage.Get_PacketNum("Y10-A67-54321") > 0));
+            slow.Stop();
+            Thread.Sleep(5000);
+            Assert.Null(devicesManage.GetIpAddress("Y10-A67-54321"));
         }
 
         [Fact]
