@@ -90,18 +90,20 @@ namespace ledAsync
         {
             if (NeedExit()) return;
 
-            if (tcpCommunication != null)
+            TcpCommunication curTcpCommunication = tcpCommunication;
+            if (curTcpCommunication != null)
             {
-                tcpCommunication.TransData_Byte(ucCommand, ucIdence, ucHashId, DataBuffer, iLength, bAck);
+                curTcpCommunication.TransData_Byte(ucCommand, ucIdence, ucHashId, DataBuffer, iLength, bAck);
             }
 
         }
 
         public int Get_PacketNum()
         {
-            if (tcpCommunication != null)
+            TcpCommunication curTcpCommunication = tcpCommunication;
+            if (curTcpCommunication != null)
             {
-                return tcpCommunication.Get_PacketNum();
+                return curTcpCommunication.Get_PacketNum();
             }
 
             return -1;
@@ -129,6 +131,13 @@ namespace ledAsync
             Log.Add("DeviceManage Exit.");
             bNeedExit = true;
 
+            if (thread != null)
+            {
+                exitEvent.Set();
+                thread.Join();
+                thread = null;
+            }
+
             if (receFile != null)
             {
                 receFile.Exit();
@@ -145,13 +154,6 @@ namespace ledAsync
             {
                 tcpCommunication.Exit();
                 tcpCommunication = null;
-            }
-
-            if (thread != null)
-            {
-                exitEvent.Set();
-                thread.Join();
-                thread = null;
             }
 
             hostIP = null;

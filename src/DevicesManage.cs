@@ -232,13 +232,16 @@ namespace ledAsync
             pDat[iOffset++] = 0;
             pDat[iOffset++] = 8;
             pDat[iOffset++] = 0;
-            foreach (DeviceManage manage in this.devicesTable)
+            lock (this.devicesTable)
             {
-                if (manage != null)
+                foreach (DeviceManage manage in this.devicesTable)
                 {
-                    // Entries whose display id fails conversion are skipped without advancing the
-                    // offset, so later entries shift forward.
-                    this.GetDeviceNameToBuffer(manage.GetDisplayID(), ref pDat, ref iOffset);
+                    if (manage != null)
+                    {
+                        // Entries whose display id fails conversion are skipped without advancing the
+                        // offset, so later entries shift forward.
+                        this.GetDeviceNameToBuffer(manage.GetDisplayID(), ref pDat, ref iOffset);
+                    }
                 }
             }
             return 0;
@@ -404,11 +407,14 @@ namespace ledAsync
                     this.Exit(this.strExitIdence);
                     this.strExitIdence = null;
                 }
-                foreach (DeviceManage manage in this.devicesTable)
+                lock (this.devicesTable)
                 {
-                    if (this.NeedExit())
+                    foreach (DeviceManage manage in this.devicesTable)
                     {
-                        break;
+                        if (this.NeedExit())
+                        {
+                            break;
+                        }
                     }
                 }
                 if (this.exitEvent.WaitOne(0x3e8))
@@ -571,16 +577,19 @@ namespace ledAsync
             {
                 if (this.devicesTable != null)
                 {
-                    foreach (DeviceManage manage in this.devicesTable)
+                    lock (this.devicesTable)
                     {
-                        if (this.NeedExit())
+                        foreach (DeviceManage manage in this.devicesTable)
                         {
-                            break;
-                        }
-                        // A frame goes to every device whose id matches, not just the first.
-                        if ((manage != null) && manage.IdenceJundge(strDeviceIdence))
-                        {
-                            manage.TransData_Byte(ucCommand, ucIdence, ucHashId, DataBuffer, iLength, bAck);
+                            if (this.NeedExit())
+                            {
+                                break;
+                            }
+                            // A frame goes to every device whose id matches, not just the first.
+                            if ((manage != null) && manage.IdenceJundge(strDeviceIdence))
+                            {
+                                manage.TransData_Byte(ucCommand, ucIdence, ucHashId, DataBuffer, iLength, bAck);
+                            }
                         }
                     }
                 }
@@ -597,15 +606,18 @@ namespace ledAsync
             {
                 return null;
             }
-            foreach (DeviceManage manage in this.devicesTable)
+            lock (this.devicesTable)
             {
-                if (this.NeedExit())
+                foreach (DeviceManage manage in this.devicesTable)
                 {
-                    break;
-                }
-                if ((manage != null) && manage.IdenceJundge(strDeviceIdence))
-                {
-                    return manage.GetIpAddress();
+                    if (this.NeedExit())
+                    {
+                        break;
+                    }
+                    if ((manage != null) && manage.IdenceJundge(strDeviceIdence))
+                    {
+                        return manage.GetIpAddress();
+                    }
                 }
             }
             return null;
@@ -617,11 +629,14 @@ namespace ledAsync
             {
                 return -1;
             }
-            foreach (DeviceManage manage in this.devicesTable)
+            lock (this.devicesTable)
             {
-                if ((manage != null) && manage.IdenceJundge(strDeviceIdence))
+                foreach (DeviceManage manage in this.devicesTable)
                 {
-                    return manage.Get_PacketNum();
+                    if ((manage != null) && manage.IdenceJundge(strDeviceIdence))
+                    {
+                        return manage.Get_PacketNum();
+                    }
                 }
             }
             return -1;
@@ -633,11 +648,14 @@ namespace ledAsync
             {
                 return false;
             }
-            foreach (DeviceManage manage in this.devicesTable)
+            lock (this.devicesTable)
             {
-                if ((manage != null) && manage.IdenceJundge(strDeviceIdence))
+                foreach (DeviceManage manage in this.devicesTable)
                 {
-                    return !manage.NeedExit();
+                    if ((manage != null) && manage.IdenceJundge(strDeviceIdence))
+                    {
+                        return !manage.NeedExit();
+                    }
                 }
             }
             return false;

@@ -5,6 +5,7 @@ namespace ledAsync
     public class Log
     {
         private static string logString = "";
+        private static object logLock = new object();
 
         public static string Get()
         {
@@ -21,7 +22,7 @@ namespace ledAsync
                 Console.WriteLine(newInfo);
             }
 
-            lock (logString)
+            lock (logLock)
             {
                 if (logString.Length > 1024 * 1024)
                 {
@@ -34,7 +35,7 @@ namespace ledAsync
 
         public static void Clear()
         {
-            lock (logString)
+            lock (logLock)
             {
                 logString = "";
             }

@@ -36,7 +36,7 @@ namespace ledAsync
 
         public static void WriteTextLog(String strMessage)
         {
-            if (iOpenFlag != 2) return;
+            if (iOpenFlag != 1) return;
             
             StringBuilder sb = new StringBuilder();
             DateTime dateTime = DateTime.Now;

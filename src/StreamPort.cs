@@ -181,7 +181,7 @@ namespace ledAsync
         {
             if (this.iReceCounter > 0)
             {
-                Log.Add("Received String Command: " + this.ReceBuffer, false);
+                Log.Add("Received String Command: " + Encoding.UTF8.GetString(this.ReceBuffer, 0, this.iReceCounter), false);
             }
         }
 

@@ -212,7 +212,10 @@ namespace ledAsync
             if (thread != null)
             {
                 exitEvent.Set();
-                thread.Join();
+                if (thread != Thread.CurrentThread)
+                {
+                    thread.Join();
+                }
                 thread = null;
             }
 
