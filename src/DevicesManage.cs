@@ -69,7 +69,7 @@ namespace ledAsync
                 return -1;
             }
             // Reads always wait for the reply, so the ack flag is forced to true.
-            return this.SelvitorFpgaOpeation(strDeviceIdence, "FlashRead", true, addr, ref pDat, iLength, true);
+            return this.SelvitorFpgaOpeation(strDeviceIdence, Const.strFlashRead, true, addr, ref pDat, iLength, true);
         }
 
         public int flash_w(byte[] pDeviceIdence, uint addr, byte[] pDat, ushort len, bool bAck)
@@ -87,7 +87,7 @@ namespace ledAsync
             {
                 return -1;
             }
-            return this.SelvitorFpgaOpeation(strDeviceIdence, "FlashWrite", false, addr, ref pDat, iLength, bAck);
+            return this.SelvitorFpgaOpeation(strDeviceIdence, Const.strFlashWrite, false, addr, ref pDat, iLength, bAck);
         }
 
         public int fpga_r(byte[] pDeviceIdence, uint addr, ref byte[] pDat, ushort len)
@@ -105,7 +105,7 @@ namespace ledAsync
             {
                 return -1;
             }
-            return this.SelvitorFpgaOpeation(strDeviceIdence, "FpgaRead", true, addr, ref pDat, iLength, true);
+            return this.SelvitorFpgaOpeation(strDeviceIdence, Const.strFpgaRead, true, addr, ref pDat, iLength, true);
         }
 
         public int fpga_w(byte[] pDeviceIdence, uint addr, byte[] pDat, ushort len, bool bAck)
@@ -123,7 +123,7 @@ namespace ledAsync
             {
                 return -1;
             }
-            return this.SelvitorFpgaOpeation(strDeviceIdence, "FpgaWrite", false, addr, ref pDat, iLength, bAck);
+            return this.SelvitorFpgaOpeation(strDeviceIdence, Const.strFpgaWrite, false, addr, ref pDat, iLength, bAck);
         }
 
         public int reg_r(byte[] pDeviceIdence, uint addr, ref byte[] pDat, ushort len)
@@ -141,7 +141,7 @@ namespace ledAsync
             {
                 return -1;
             }
-            return this.SelvitorFpgaOpeation(strDeviceIdence, "RegRead", true, addr, ref pDat, iLength, true);
+            return this.SelvitorFpgaOpeation(strDeviceIdence, Const.strRegRead, true, addr, ref pDat, iLength, true);
         }
 
         public int reg_w(byte[] pDeviceIdence, uint addr, byte[] pDat, ushort len, bool bAck)
@@ -159,7 +159,7 @@ namespace ledAsync
             {
                 return -1;
             }
-            return this.SelvitorFpgaOpeation(strDeviceIdence, "RegWrite", false, addr, ref pDat, iLength, bAck);
+            return this.SelvitorFpgaOpeation(strDeviceIdence, Const.strRegWrite, false, addr, ref pDat, iLength, bAck);
         }
 
         public int get_gig_data(byte[] pDeviceIdence, ref byte[] pDat, ushort len)
@@ -179,7 +179,7 @@ namespace ledAsync
             }
             // The function name carries a trailing space, and it is sent to the device exactly as
             // written.
-            return this.SelvitorFpgaOpeation(strDeviceIdence, "GetGiGData ", true, 0, ref pDat, iLength, true);
+            return this.SelvitorFpgaOpeation(strDeviceIdence, Const.strGetGiGData, true, 0, ref pDat, iLength, true);
         }
 
         public int Reset(byte[] pDeviceIdence)
@@ -224,13 +224,13 @@ namespace ledAsync
             int deviceNumber = this.GetDeviceNumber();
             // The count is written into a single byte, so more than 255 devices wrap in the header
             // while the size check still counts them all.
-            if (((8 * deviceNumber) + 4) > pDat.Length)
+            if (((Const.iDeviceIdLength * deviceNumber) + 4) > pDat.Length)
             {
                 return -1;
             }
             pDat[iOffset++] = (byte) (deviceNumber & 0xff);
             pDat[iOffset++] = 0;
-            pDat[iOffset++] = 8;
+            pDat[iOffset++] = Const.iDeviceIdLength;
             pDat[iOffset++] = 0;
             lock (this.devicesTable)
             {
@@ -259,13 +259,13 @@ namespace ledAsync
             {
                 return null;
             }
-            if (8 > pDat.Length)
+            if (Const.iDeviceIdLength > pDat.Length)
             {
                 return null;
             }
             // 1,000,000 selects the highest of the 7 digits; the divisor drops tenfold for each
             // digit after it.
-            int num2 = 0xf4240;
+            int num2 = 1000000;
             string str = "";
             str = str + new string((char) pDat[iOffset++], 1);
             str = str + new string((char) pDat[iOffset++], 1);
@@ -291,7 +291,7 @@ namespace ledAsync
 
         public int GetVersion()
         {
-            return 0x133edcb;
+            return Const.iVersion;
         }
 
         public string LogGet()
@@ -363,7 +363,7 @@ namespace ledAsync
             {
                 return -1;
             }
-            if ((iOffset + 8) > pDat.Length)
+            if ((iOffset + Const.iDeviceIdLength) > pDat.Length)
             {
                 return -1;
             }
@@ -374,20 +374,20 @@ namespace ledAsync
             pDat[iOffset++] = bytes[num++];
             num++;
             pDat[iOffset++] = bytes[num++];
-            num2 += bytes[num++] - 0x30;
+            num2 += bytes[num++] - '0';
             num2 *= 10;
-            num2 += bytes[num++] - 0x30;
+            num2 += bytes[num++] - '0';
             num2 *= 10;
             num++;
-            num2 += bytes[num++] - 0x30;
+            num2 += bytes[num++] - '0';
             num2 *= 10;
-            num2 += bytes[num++] - 0x30;
+            num2 += bytes[num++] - '0';
             num2 *= 10;
-            num2 += bytes[num++] - 0x30;
+            num2 += bytes[num++] - '0';
             num2 *= 10;
-            num2 += bytes[num++] - 0x30;
+            num2 += bytes[num++] - '0';
             num2 *= 10;
-            num2 += bytes[num++] - 0x30;
+            num2 += bytes[num++] - '0';
             Const.SetIntToByte(num2, pDat, ref iOffset);
             return 0;
         }
@@ -417,7 +417,7 @@ namespace ledAsync
                         }
                     }
                 }
-                if (this.exitEvent.WaitOne(0x3e8))
+                if (this.exitEvent.WaitOne(1000))
                 {
                     if (this.NeedExit())
                     {
@@ -476,7 +476,7 @@ namespace ledAsync
                     ackData.Remove(this.HashGet().ToString());
                     // Only the last min(iLength, 20) bytes of the read buffer are pre-filled with
                     // the marker; the first iLength-20 bytes stay zero.
-                    num9 = (iLength <= 20) ? iLength : 20;
+                    num9 = (iLength <= Const.iDetectBytes) ? iLength : Const.iDetectBytes;
                     iDataLength = iLength - num9;
                     if (iDataLength < 0)
                     {
@@ -522,7 +522,7 @@ namespace ledAsync
                     {
                         // Waits up to 2 seconds for ProtocalParse to copy the reply into the
                         // registered buffer and release the semaphore.
-                        if (!this.sema_DeviceManage.WaitOne(0x7d0))
+                        if (!this.sema_DeviceManage.WaitOne(2000))
                         {
                             LogFile.WriteReceiveTextLog("waitone sema_DeviceManage Time out");
                             num12 = 1;

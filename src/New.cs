@@ -32,7 +32,7 @@ namespace ledAsync
             {
                 try
                 {
-                    if (this.exitEvent.WaitOne(0x1388))
+                    if (this.exitEvent.WaitOne(5000))
                     {
                         break;
                     }

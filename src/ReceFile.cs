@@ -63,7 +63,7 @@ namespace ledAsync
                 {
                     // The worker may be mid-sleep for the full heartbeat, so after 1 second it is
                     // aborted rather than waited on.
-                    if (!this.thread.Join(0x3e8))
+                    if (!this.thread.Join(1000))
                     {
                         this.thread.Abort();
                     }

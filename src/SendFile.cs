@@ -63,7 +63,7 @@ namespace ledAsync
                 {
                     // A heartbeat longer than 1 second would stall Join, so the sleeping worker is
                     // aborted instead.
-                    if (!this.thread.Join(0x3e8))
+                    if (!this.thread.Join(1000))
                     {
                         this.thread.Abort();
                     }

@@ -10,7 +10,7 @@ namespace ledAsync
         /// 256 bytes of slack above the maximum payload cover header bytes and the trailing zero
         /// written after each byte.
         /// </summary>
-        public byte[] ReceBuffer = new byte[MAX_PACKET_SIZE + 0x100];
+        public byte[] ReceBuffer = new byte[MAX_PACKET_SIZE + 256];
         private FRAME_PROTOCAL_STAGE frameProtocalStage = FRAME_PROTOCAL_STAGE.HEAD;
         private byte ucCheckCode;
         private int iReceCounter;
