@@ -55,7 +55,7 @@ namespace ledAsync
             // The byte id is turned into the display-name string that IdenceJundge matches; a
             // short or null id yields a null name, which then matches whatever IdenceJundge
             // accepts for null.
-            return this.FlashRead(this.GetDeviceName(pDeviceIdence), (int) addr, ref pDat, (int) len);
+            return this.FlashRead(this.GetDeviceName(pDeviceIdence), (int) addr, ref pDat, len);
         }
 
         public int FlashRead(string strDeviceIdence, int addr, ref byte[] pDat, int iLength)
@@ -74,7 +74,7 @@ namespace ledAsync
 
         public int flash_w(byte[] pDeviceIdence, uint addr, byte[] pDat, ushort len, bool bAck)
         {
-            return this.FlashWrite(this.GetDeviceName(pDeviceIdence), (int) addr, pDat, (int) len, bAck);
+            return this.FlashWrite(this.GetDeviceName(pDeviceIdence), (int) addr, pDat, len, bAck);
         }
 
         public int FlashWrite(string strDeviceIdence, int addr, byte[] pDat, int iLength, bool bAck)
@@ -92,7 +92,7 @@ namespace ledAsync
 
         public int fpga_r(byte[] pDeviceIdence, uint addr, ref byte[] pDat, ushort len)
         {
-            return this.FpgaRead(this.GetDeviceName(pDeviceIdence), (int) addr, ref pDat, (int) len);
+            return this.FpgaRead(this.GetDeviceName(pDeviceIdence), (int) addr, ref pDat, len);
         }
 
         public int FpgaRead(string strDeviceIdence, int addr, ref byte[] pDat, int iLength)
@@ -110,7 +110,7 @@ namespace ledAsync
 
         public int fpga_w(byte[] pDeviceIdence, uint addr, byte[] pDat, ushort len, bool bAck)
         {
-            return this.FpgaWite(this.GetDeviceName(pDeviceIdence), (int) addr, pDat, (int) len, bAck);
+            return this.FpgaWite(this.GetDeviceName(pDeviceIdence), (int) addr, pDat, len, bAck);
         }
 
         public int FpgaWite(string strDeviceIdence, int addr, byte[] pDat, int iLength, bool bAck)
@@ -128,7 +128,7 @@ namespace ledAsync
 
         public int reg_r(byte[] pDeviceIdence, uint addr, ref byte[] pDat, ushort len)
         {
-            return this.RegRead(this.GetDeviceName(pDeviceIdence), (int) addr, ref pDat, (int) len);
+            return this.RegRead(this.GetDeviceName(pDeviceIdence), (int) addr, ref pDat, len);
         }
 
         public int RegRead(string strDeviceIdence, int addr, ref byte[] pDat, int iLength)
@@ -146,7 +146,7 @@ namespace ledAsync
 
         public int reg_w(byte[] pDeviceIdence, uint addr, byte[] pDat, ushort len, bool bAck)
         {
-            return this.RegWrite(this.GetDeviceName(pDeviceIdence), (int) addr, pDat, (int) len, bAck);
+            return this.RegWrite(this.GetDeviceName(pDeviceIdence), (int) addr, pDat, len, bAck);
         }
 
         public int RegWrite(string strDeviceIdence, int addr, byte[] pDat, int iLength, bool bAck)
@@ -164,7 +164,7 @@ namespace ledAsync
 
         public int get_gig_data(byte[] pDeviceIdence, ref byte[] pDat, ushort len)
         {
-            return this.GetGigData(this.GetDeviceName(pDeviceIdence), ref pDat, (int) len);
+            return this.GetGigData(this.GetDeviceName(pDeviceIdence), ref pDat, len);
         }
 
         public int GetGigData(string strDeviceIdence, ref byte[] pDat, int iLength)
@@ -265,28 +265,28 @@ namespace ledAsync
             }
             // 1,000,000 selects the highest of the 7 digits; the divisor drops tenfold for each
             // digit after it.
-            int num2 = 1000000;
-            string str = "";
-            str = str + new string((char) pDat[iOffset++], 1);
-            str = str + new string((char) pDat[iOffset++], 1);
-            str = str + new string((char) pDat[iOffset++], 1);
-            str = str + "-";
-            str = str + new string((char) pDat[iOffset++], 1);
-            int num = Const.GetIntFromByte(pDat, iOffset);
-            str = str + ((num / num2) % 10);
-            num2 /= 10;
-            str = str + ((num / num2) % 10);
-            num2 /= 10;
-            str = str + "-";
-            str = str + ((num / num2) % 10);
-            num2 /= 10;
-            str = str + ((num / num2) % 10);
-            num2 /= 10;
-            str = str + ((num / num2) % 10);
-            num2 /= 10;
-            str = str + ((num / num2) % 10);
-            num2 /= 10;
-            return (str + ((num / num2) % 10));
+            int iDivisor = 1000000;
+            string strName = "";
+            strName = strName + new string((char) pDat[iOffset++], 1);
+            strName = strName + new string((char) pDat[iOffset++], 1);
+            strName = strName + new string((char) pDat[iOffset++], 1);
+            strName = strName + "-";
+            strName = strName + new string((char) pDat[iOffset++], 1);
+            int iNumber = Const.GetIntFromByte(pDat, iOffset);
+            strName = strName + ((iNumber / iDivisor) % 10);
+            iDivisor /= 10;
+            strName = strName + ((iNumber / iDivisor) % 10);
+            iDivisor /= 10;
+            strName = strName + "-";
+            strName = strName + ((iNumber / iDivisor) % 10);
+            iDivisor /= 10;
+            strName = strName + ((iNumber / iDivisor) % 10);
+            iDivisor /= 10;
+            strName = strName + ((iNumber / iDivisor) % 10);
+            iDivisor /= 10;
+            strName = strName + ((iNumber / iDivisor) % 10);
+            iDivisor /= 10;
+            return (strName + ((iNumber / iDivisor) % 10));
         }
 
         public int GetVersion()
@@ -367,28 +367,28 @@ namespace ledAsync
             {
                 return -1;
             }
-            int num = 0;
-            int num2 = 0;
-            pDat[iOffset++] = bytes[num++];
-            pDat[iOffset++] = bytes[num++];
-            pDat[iOffset++] = bytes[num++];
-            num++;
-            pDat[iOffset++] = bytes[num++];
-            num2 += bytes[num++] - '0';
-            num2 *= 10;
-            num2 += bytes[num++] - '0';
-            num2 *= 10;
-            num++;
-            num2 += bytes[num++] - '0';
-            num2 *= 10;
-            num2 += bytes[num++] - '0';
-            num2 *= 10;
-            num2 += bytes[num++] - '0';
-            num2 *= 10;
-            num2 += bytes[num++] - '0';
-            num2 *= 10;
-            num2 += bytes[num++] - '0';
-            Const.SetIntToByte(num2, pDat, ref iOffset);
+            int iIndex = 0;
+            int iNumber = 0;
+            pDat[iOffset++] = bytes[iIndex++];
+            pDat[iOffset++] = bytes[iIndex++];
+            pDat[iOffset++] = bytes[iIndex++];
+            iIndex++;
+            pDat[iOffset++] = bytes[iIndex++];
+            iNumber += bytes[iIndex++] - '0';
+            iNumber *= 10;
+            iNumber += bytes[iIndex++] - '0';
+            iNumber *= 10;
+            iIndex++;
+            iNumber += bytes[iIndex++] - '0';
+            iNumber *= 10;
+            iNumber += bytes[iIndex++] - '0';
+            iNumber *= 10;
+            iNumber += bytes[iIndex++] - '0';
+            iNumber *= 10;
+            iNumber += bytes[iIndex++] - '0';
+            iNumber *= 10;
+            iNumber += bytes[iIndex++] - '0';
+            Const.SetIntToByte(iNumber, pDat, ref iOffset);
             return 0;
         }
 
@@ -423,13 +423,13 @@ namespace ledAsync
                     {
                         break;
                     }
-                    Log.Add("DevicesManage Process Exit1.", false);
+                    Log.Add("DevicesManage Process Exit1.");
                     break;
                 }
             }
             if (!this.NeedExit())
             {
-                Log.Add("DevicesManage Process Exit2.", false);
+                Log.Add("DevicesManage Process Exit2.");
             }
             this.Exit(null);
         }
@@ -449,18 +449,11 @@ namespace ledAsync
             {
                 return -1;
             }
-            int num12 = 3;
-            int num = 0;
+            int iResult = 3;
             int iDataLength = 0;
             byte[] datas = null;
-            bool flag = false;
-            try
+            lock (this.bUsingLock)
             {
-                Hashtable ackData;
-                int num9;
-                string str2;
-                int num10;
-                Monitor.Enter(this.bUsingLock, ref flag);
                 if (this.NeedExit())
                 {
                     return 2;
@@ -470,32 +463,30 @@ namespace ledAsync
                     // A fresh hash id per request lets the receive path find this request's buffer
                     // by the id echoed back in the reply.
                     this.HashNew();
-                    ackData = this.ackData;
                     // Clears any stale entry left under a reused id before registering the new
                     // one.
-                    ackData.Remove(this.HashGet().ToString());
+                    this.ackData.Remove(this.HashGet().ToString());
                     // Only the last min(iLength, 20) bytes of the read buffer are pre-filled with
                     // the marker; the first iLength-20 bytes stay zero.
-                    num9 = (iLength <= Const.iDetectBytes) ? iLength : Const.iDetectBytes;
-                    iDataLength = iLength - num9;
+                    int iDetectLength = (iLength <= Const.iDetectBytes) ? iLength : Const.iDetectBytes;
+                    iDataLength = iLength - iDetectLength;
                     if (iDataLength < 0)
                     {
                         iDataLength = 0;
-                        num9 = iLength;
+                        iDetectLength = iLength;
                     }
-                    str2 = "";
-                    object obj2 = str2;
-                    str2 = ((string.Concat(new object[] { obj2, "Func=", strFunc, ";Address=", uiAddress, ";" }) + "Length=") + iLength) + ";";
+                    string strHeader = Const.strFunc + strFunc + Const.strParamsSeg + Const.strAddress + uiAddress + Const.strParamsSeg
+                        + Const.strLength + iLength + Const.strParamsSeg;
                     if (bRead)
                     {
                         datas = new byte[iLength];
-                        for (num = iDataLength; num < iLength; num++)
+                        for (int i = iDataLength; i < iLength; i++)
                         {
-                            datas[num] = Const.UCHAR_SPECTIAL_FLAG;
+                            datas[i] = Const.UCHAR_SPECTIAL_FLAG;
                         }
                         this.ackData.Add(this.HashGet().ToString(), datas);
-                        LogFile.WriteReceiveTextLog(str2);
-                        this.TransData_Byte(strDeviceIdence, NET_COMMAND_TYPE.FPGA_SELVITOR, 0, this.HashGet(), Encoding.Default.GetBytes(str2), str2.Length, true);
+                        LogFile.WriteReceiveTextLog(strHeader);
+                        this.TransData_Byte(strDeviceIdence, NET_COMMAND_TYPE.FPGA_SELVITOR, 0, this.HashGet(), Encoding.Default.GetBytes(strHeader), strHeader.Length, true);
                     }
                     else
                     {
@@ -503,19 +494,19 @@ namespace ledAsync
                         // total is added afterwards. For example, a 40-character header plus 13+1
                         // gives 54, plus 2 digits gives 56, and "StringLength=56;" makes the
                         // header exactly 56 characters.
-                        num10 = (str2.Length + "StringLength=".Length) + ";".Length;
-                        num10 += num10.ToString().Length;
-                        str2 = ((str2 + "StringLength=") + num10) + ";";
-                        datas = new byte[num10 + iLength];
-                        // Copies str2.Length bytes of the encoded header, which assumes
+                        int iHeaderLength = strHeader.Length + Const.strStringLength.Length + Const.strParamsSeg.Length;
+                        iHeaderLength += iHeaderLength.ToString().Length;
+                        strHeader = strHeader + Const.strStringLength + iHeaderLength + Const.strParamsSeg;
+                        datas = new byte[iHeaderLength + iLength];
+                        // Copies strHeader.Length bytes of the encoded header, which assumes
                         // Encoding.Default gives one byte per character for this ASCII text.
-                        Array.Copy(Encoding.Default.GetBytes(str2), datas, str2.Length);
-                        for (num = 0; num < iLength; num++)
+                        Array.Copy(Encoding.Default.GetBytes(strHeader), datas, strHeader.Length);
+                        for (int i = 0; i < iLength; i++)
                         {
-                            datas[str2.Length + num] = pDatabuffer[num];
+                            datas[strHeader.Length + i] = pDatabuffer[i];
                         }
                         this.ackData.Add(this.HashGet().ToString(), datas);
-                        LogFile.WriteReceiveTextLog(str2);
+                        LogFile.WriteReceiveTextLog(strHeader);
                         this.TransData_Byte(strDeviceIdence, NET_COMMAND_TYPE.FPGA_SELVITOR, 0, this.HashGet(), datas, datas.Length, bAck);
                     }
                     if (bRead || bAck)
@@ -525,7 +516,7 @@ namespace ledAsync
                         if (!this.sema_DeviceManage.WaitOne(2000))
                         {
                             LogFile.WriteReceiveTextLog("waitone sema_DeviceManage Time out");
-                            num12 = 1;
+                            iResult = 1;
                         }
                         else
                         {
@@ -535,12 +526,12 @@ namespace ledAsync
                                 // at least iLength bytes.
                                 Array.Copy(datas, pDatabuffer, datas.Length);
                             }
-                            num12 = 0;
+                            iResult = 0;
                         }
                     }
                     else
                     {
-                        num12 = 0;
+                        iResult = 0;
                     }
                     // Removed even on timeout, so a late reply finds no buffer and is dropped
                     // instead of releasing the semaphore for the next request.
@@ -551,19 +542,12 @@ namespace ledAsync
                 {
                     if (!this.NeedExit())
                     {
-                        num12 = 3;
-                        Log.Add("SelvitorFpgaOpeation Error:" + exception.ToString(), false);
+                        iResult = 3;
+                        Log.Add("SelvitorFpgaOpeation Error:" + exception.ToString());
                     }
                 }
             }
-            finally
-            {
-                if (flag)
-                {
-                    Monitor.Exit(this.bUsingLock);
-                }
-            }
-            return num12;
+            return iResult;
         }
 
         public ArrayList GetDevicesTable()
@@ -674,7 +658,7 @@ namespace ledAsync
         {
             if (!this.NeedExit())
             {
-                Log.Add("DevicesManage Exit1.", false);
+                Log.Add("DevicesManage Exit1.");
                 if (strExitID == null)
                 {
                     this.bNeedExit = true;
@@ -684,9 +668,8 @@ namespace ledAsync
                         this.udpRece = null;
                     }
                 }
-                ArrayList objA = this.devicesTable;
                 // Locks the list against concurrent changes while devices are removed by index.
-                lock (objA)
+                lock (this.devicesTable)
                 {
                     if (this.devicesTable.Count > 0)
                     {
@@ -700,12 +683,11 @@ namespace ledAsync
                                 string ipAddress = manage.GetIpAddress();
                                 if (ipAddress != null)
                                 {
-                                    bool flag = this.NeedExit() || ipAddress.Equals(strExitID);
-                                    if (flag)
+                                    if (this.NeedExit() || ipAddress.Equals(strExitID))
                                     {
                                         manage.Exit();
                                         this.devicesTable.RemoveAt(i);
-                                        Log.Add("Removed: " + strExitID + " DevicesTable.Count: " + this.devicesTable.Count, false);
+                                        Log.Add("Removed: " + strExitID + " DevicesTable.Count: " + this.devicesTable.Count);
                                     }
                                 }
                             }
@@ -716,7 +698,7 @@ namespace ledAsync
                 {
                     if (this.thread != null)
                     {
-                        Log.Add("DevicesManage Exit2.", false);
+                        Log.Add("DevicesManage Exit2.");
                         this.exitEvent.Set();
                         // Join on the worker itself would block forever. When Exit runs on the
                         // worker, thread is already null or bNeedExit is already set, so the call
@@ -747,7 +729,7 @@ namespace ledAsync
                     break;
                 }
             }
-            Log.Add("DevicesManage Request_Exit:" + strDeviceIdence, false);
+            Log.Add("DevicesManage Request_Exit:" + strDeviceIdence);
             this.strExitIdence = strDeviceIdence;
         }
     }
