@@ -35,13 +35,12 @@ namespace ledAsync
                 try
                 {
                     Thread.Sleep(this.iHeartInterval);
-                    continue;
                 }
                 catch (Exception exception)
                 {
                     if (!this.NeedExit())
                     {
-                        Log.Add("SendFile Process Error:" + exception.ToString(), false);
+                        Log.Add("SendFile Process Error:" + exception.ToString());
                     }
                     break;
                 }

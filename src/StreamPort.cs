@@ -173,7 +173,7 @@ namespace ledAsync
                 this.ReceBuffer[this.iReceCounter - 1] = 0;
                 return true;
             }
-            Log.Add("Need CheckCode: " + this.ucCheckCode + ",Error Received: " + ((byte) ~ucReceData), false);
+            Log.Add("Need CheckCode: " + this.ucCheckCode + ",Error Received: " + ((byte) ~ucReceData));
             return false;
         }
 
@@ -181,7 +181,7 @@ namespace ledAsync
         {
             if (this.iReceCounter > 0)
             {
-                Log.Add("Received String Command: " + Encoding.UTF8.GetString(this.ReceBuffer, 0, this.iReceCounter), false);
+                Log.Add("Received String Command: " + Encoding.UTF8.GetString(this.ReceBuffer, 0, this.iReceCounter));
             }
         }
 
@@ -209,7 +209,7 @@ namespace ledAsync
                     {
                         if (!this.tcpCommunication.NeedExit())
                         {
-                            Log.Add("StreamPort Error:" + exception.ToString(), false);
+                            Log.Add("StreamPort Error:" + exception.ToString());
                         }
                         this.tcpCommunication.Request_Exit();
                     }
@@ -272,7 +272,7 @@ namespace ledAsync
                     {
                         if (!this.tcpCommunication.NeedExit())
                         {
-                            Log.Add("StreamPort TransData_Byte Error:" + exception.ToString(), false);
+                            Log.Add("StreamPort TransData_Byte Error:" + exception.ToString());
                         }
                         // Any send failure asks the connection to shut down instead of retrying.
                         this.tcpCommunication.Request_Exit();
