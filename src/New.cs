@@ -39,54 +39,54 @@ namespace ledAsync
                 }
                 catch (Exception exception)
                 {
-                    Log.Add("New Process Error:" + exception.ToString(), false);
+                    Log.Add("New Process Error:" + exception.ToString());
                     if (!this.NeedExit())
                     {
                         try
                         {
-                            StackFrame frame = new StackFrame(true);
-                            if (frame != null)
+                            StackFrame stackFrame0 = new StackFrame(true);
+                            if (stackFrame0 != null)
                             {
-                                StackTrace trace = new StackTrace(frame);
-                                if (trace == null)
+                                StackTrace stackTrace = new StackTrace(stackFrame0);
+                                if (stackTrace == null)
                                 {
-                                    Log.Add("stackTrace null！", false);
+                                    Log.Add("stackTrace null！");
                                 }
                                 else
                                 {
-                                    StackFrame frame2 = trace.GetFrame(0);
-                                    if (frame2 == null)
+                                    StackFrame stackFrame = stackTrace.GetFrame(0);
+                                    if (stackFrame == null)
                                     {
-                                        Log.Add("stackFrame null！", false);
+                                        Log.Add("stackFrame null！");
                                     }
                                     else
                                     {
-                                        string fileName = frame2.GetFileName();
-                                        if (fileName == null)
+                                        string strFilePathAndName = stackFrame.GetFileName();
+                                        if (strFilePathAndName == null)
                                         {
-                                            Log.Add("strFilePathAndName null！", false);
+                                            Log.Add("strFilePathAndName null！");
                                         }
                                         else
                                         {
-                                            string strFileName = fileName.Substring(frame2.GetFileName().LastIndexOf('\\') + 1);
+                                            string strFileName = strFilePathAndName.Substring(strFilePathAndName.LastIndexOf('\\') + 1);
                                             if (strFileName == null)
                                             {
-                                                Log.Add("strFileName null！", false);
+                                                Log.Add("strFileName null！");
                                             }
                                             else
                                             {
-                                                string name = frame2.GetMethod().Name;
-                                                if (name == null)
+                                                string strFunctionName = stackFrame.GetMethod().Name;
+                                                if (strFunctionName == null)
                                                 {
-                                                    Log.Add("strFunctionName null！", false);
+                                                    Log.Add("strFunctionName null！");
                                                 }
                                                 else
                                                 {
                                                     // One is added to the frame's line number before
                                                     // logging, so the logged line is one past what the
                                                     // frame reports.
-                                                    int iLine = frame2.GetFileLineNumber() + 1;
-                                                    Log.Add(strFileName + "-->" + name + "()-->L" + iLine, false);
+                                                    int iLine = stackFrame.GetFileLineNumber() + 1;
+                                                    Log.Add(strFileName + "-->" + strFunctionName + "()-->L" + iLine);
                                                 }
                                             }
                                         }
@@ -95,12 +95,12 @@ namespace ledAsync
                             }
                             else
                             {
-                                Log.Add("stackFrame0 null！", false);
+                                Log.Add("stackFrame0 null！");
                             }
                         }
                         catch (Exception exception2)
                         {
-                            Log.Add("New Process Error:" + exception2.ToString(), false);
+                            Log.Add("New Process Error:" + exception2.ToString());
                         }
                     }
                     break;

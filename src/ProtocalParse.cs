@@ -17,7 +17,6 @@ namespace ledAsync
         /// </summary>
         public void Process()
         {
-            string str;
             if ((((this.streamPort != null) && (this.streamPort.tcpCommunication != null)) && ((this.streamPort.tcpCommunication.deviceManage != null) && (this.streamPort.tcpCommunication.deviceManage.devicesManage != null))) && !this.streamPort.tcpCommunication.NeedExit())
             {
                 if (!this.streamPort.tcpCommunication.HaveRequestingExit())
@@ -29,10 +28,10 @@ namespace ledAsync
                     case NET_COMMAND_TYPE.FPGA_SELVITOR:
                         try
                         {
-                            str = this.streamPort.ucHashId.ToString();
-                            if (str != null)
+                            string strHashId = this.streamPort.ucHashId.ToString();
+                            if (strHashId != null)
                             {
-                                byte[] buffer = (byte[]) this.streamPort.tcpCommunication.deviceManage.devicesManage.ackData[str];
+                                byte[] buffer = (byte[]) this.streamPort.tcpCommunication.deviceManage.devicesManage.ackData[strHashId];
                                 // A reply longer than the registered buffer is ignored, and the
                                 // waiter then times out.
                                 if ((buffer != null) && (buffer.Length >= this.streamPort.iReceLength))
@@ -44,7 +43,7 @@ namespace ledAsync
                         }
                         catch (Exception exception)
                         {
-                            Log.Add("ProtocalParse Process Error:" + exception.ToString(), false);
+                            Log.Add("ProtocalParse Process Error:" + exception.ToString());
                         }
                         break;
 
@@ -52,11 +51,11 @@ namespace ledAsync
                     {
                         if (this.streamPort.iReceLength > 0)
                         {
-                            str = Const.BufferToHex(this.streamPort.ReceBuffer);
+                            string strHex = Const.BufferToHex(this.streamPort.ReceBuffer);
                             // BufferToHex is taken as three characters per byte, so the substring
                             // keeps only the received bytes.
-                            string strBuffer = str.Substring(0, this.streamPort.iReceLength * 3) + ";";
-                            Log.Add(strBuffer, false);
+                            string strBuffer = strHex.Substring(0, this.streamPort.iReceLength * 3) + ";";
+                            Log.Add(strBuffer);
                         }
                         break;
                     }

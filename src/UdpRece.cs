@@ -78,7 +78,7 @@ namespace ledAsync
                     string str_port = RemoteIP_EndPoint.ToString().Substring(RemoteIP_EndPoint.ToString().IndexOf(':'));
                     string remoteIp = RemoteIP_EndPoint.ToString().Substring(0, RemoteIP_EndPoint.ToString().Length - str_port.Length);
                     if (devicesManage.JundgeHostExist(remoteIp)) continue;
-                    strReceTmp = System.Text.Encoding.Default.GetString(ReceBuffer, 0, receiveLength);
+                    strReceTmp = Encoding.Default.GetString(ReceBuffer, 0, receiveLength);
 
                     if (ReceCommand(strReceTmp))
                     {
@@ -139,8 +139,8 @@ namespace ledAsync
 
                     string pCur = pCurData.Substring(0, iSegmentLength);
                     int iParam = -1;
-                    int int32Pos = pCur.IndexOf('=');
-                    string strRightSeg = pCur.Substring(int32Pos + 1);
+                    int iEqualPos = pCur.IndexOf('=');
+                    string strRightSeg = pCur.Substring(iEqualPos + 1);
                     if (pCur.IndexOf("DisplayID") >= 0)
                     {
                         iParamsNum++;
